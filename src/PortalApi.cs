@@ -41,14 +41,14 @@ namespace WeldeRia.MK.Portal
 			{
 				switch (value)
 				{
-					case Environment.Production:
+					case Environment.Live:
 						Url = "https://service.example";
 						break;
 					case Environment.Test:
-					case Environment.Training:
-					case Environment.Developer:
-					case Environment.Localhost:
-					case Environment.LocalhostDeveloper:
+					case Environment.Staging:
+					case Environment.Integration:
+					case Environment.Development:
+					case Environment.Local:
 						Url = "http://localhost:55557";
 						break;
 					default:
@@ -810,7 +810,7 @@ namespace WeldeRia.MK.Portal
 		/// The Authorization header is added only while a token is set, which is how the login
 		/// calls themselves go out unauthenticated.
 		/// </summary>
-		private WebRequest CreateRequest(string resource, string method, params IUrlFormattable[] queries)
+		private HttpWebRequest CreateRequest(string resource, string method, params IUrlFormattable[] queries)
 		{
 			var url = MakeQuery(Url + @"/api/" + resource, queries);
 			var request = (HttpWebRequest) WebRequest.Create(url);

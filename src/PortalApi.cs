@@ -577,26 +577,27 @@ namespace WeldeRia.MK.Portal
 					resource += "&hold=true";
 				}
 
-				var response =
+				using (var response =
 					CreateRequest(resource, "PUT")
-						.GetResponse() as HttpWebResponse;
-
-				if (response == null)
+						.GetResponse() as HttpWebResponse)
 				{
-					throw new Exception("No HTTP response");
-				}
-
-				if (response.StatusCode == HttpStatusCode.Created)
-				{
-					return true;
-				}
-
-				if (response.StatusCode == HttpStatusCode.BadRequest)
-				{
-					using (var stream = response.GetResponseStream())
-					using (var streamReader = new StreamReader(stream))
+					if (response == null)
 					{
-						throw new Exception(streamReader.ReadToEnd());
+						throw new Exception("No HTTP response");
+					}
+
+					if (response.StatusCode == HttpStatusCode.Created)
+					{
+						return true;
+					}
+
+					if (response.StatusCode == HttpStatusCode.BadRequest)
+					{
+						using (var stream = response.GetResponseStream())
+						using (var streamReader = new StreamReader(stream))
+						{
+							throw new Exception(streamReader.ReadToEnd());
+						}
 					}
 				}
 			}
@@ -643,23 +644,25 @@ namespace WeldeRia.MK.Portal
 					request = request.WithHeader("X-Contact-Phone", phone);
 				}
 
-				var response = request.GetResponse() as HttpWebResponse;
-				if (response == null)
+				using (var response = request.GetResponse() as HttpWebResponse)
 				{
-					throw new Exception("No HTTP response");
-				}
-
-				if (response.StatusCode == HttpStatusCode.Created)
-				{
-					return true;
-				}
-
-				if (response.StatusCode == HttpStatusCode.BadRequest)
-				{
-					using (var stream = response.GetResponseStream())
-					using (var streamReader = new StreamReader(stream))
+					if (response == null)
 					{
-						throw new Exception(streamReader.ReadToEnd());
+						throw new Exception("No HTTP response");
+					}
+
+					if (response.StatusCode == HttpStatusCode.Created)
+					{
+						return true;
+					}
+
+					if (response.StatusCode == HttpStatusCode.BadRequest)
+					{
+						using (var stream = response.GetResponseStream())
+						using (var streamReader = new StreamReader(stream))
+						{
+							throw new Exception(streamReader.ReadToEnd());
+						}
 					}
 				}
 			}

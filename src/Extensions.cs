@@ -339,7 +339,7 @@ namespace WeldeRia.MK.Portal
 
         public static T ReadObject<T>(this WebResponse response, string saveResponseToFile = null)
         {
-            var stringValue = ReadString(response);
+            var stringValue = ReadString(response, saveResponseToFile);
             return ReadObject<T>(stringValue);
         }
 

@@ -413,13 +413,11 @@ namespace WeldeRia.MK.Portal
 		}
 
 		/// <summary>
-		/// Returns true even when Delete returned false. Only a 404 throws; other web errors are
-		/// swallowed.
+		/// Returns what Delete returned: false for a web error other than a 404, which throws.
 		/// </summary>
 		public bool DeleteLedgerAccount(int year, int number)
 		{
-			Delete(string.Format("ledger-account/{0}", number), year);
-			return true;
+			return Delete(string.Format("ledger-account/{0}", number), year);
 		}
 
 		public bool AddLedgerEntriesBinaryData(string uid, string fileName, string hash)
@@ -632,8 +630,6 @@ namespace WeldeRia.MK.Portal
 					CreateRequest("backup-archives", "POST")
 						.Accept("application/octet-stream, text/plain");
 
-				request = request.WithContent("application/octet-stream", bytes);
-
 				if (!string.IsNullOrEmpty(email))
 				{
 					request = request.WithHeader("X-Contact-Email", email);
@@ -643,6 +639,8 @@ namespace WeldeRia.MK.Portal
 				{
 					request = request.WithHeader("X-Contact-Phone", phone);
 				}
+
+				request = request.WithContent("application/octet-stream", bytes);
 
 				using (var response = request.GetResponse() as HttpWebResponse)
 				{

@@ -233,6 +233,18 @@ namespace WeldeRia.MK.Portal.Tests
         }
 
         [Fact]
+        public void DeleteLedgerAccountSignedOutReportsFailureAndKeepsTheAccount()
+        {
+            var api = SignedIn();
+            api.AddLedgerAccount(2032, "[KONTO]\r\nNUMER=300\r\n");
+            api.Logout();
+
+            Assert.False(api.DeleteLedgerAccount(2032, 300));
+
+            Assert.True(File.Exists(Path.Combine(portal.Data, "ledger-accounts", "2032", "300.ini")));
+        }
+
+        [Fact]
         public void CompanyArchiveIsCheckedInHeldAndCheckedOut()
         {
             var api = SignedIn();
@@ -256,8 +268,9 @@ namespace WeldeRia.MK.Portal.Tests
         {
             var api = SignedIn();
 
-            Assert.True(api.AddBackupArchive(WorkFile("kopia.bak", "kopia zapasowa"), null, null));
+            Assert.True(api.AddBackupArchive(WorkFile("kopia.bak", "kopia zapasowa"), "biuro@example.pl", "+48 600 100 200"));
             Assert.Equal("kopia zapasowa", Stored("backup-archives", "1.bin"));
+            Assert.Equal("X-Contact-Email: biuro@example.pl\nX-Contact-Phone: +48 600 100 200\n", Stored("backup-archives", "1.txt"));
 
             var exception = Assert.Throws<Exception>(() => api.AddBackupArchive(WorkFile("pusta.bak", ""), null, null));
             Assert.Equal("Archiwum kopii zapasowej jest puste", exception.Message);

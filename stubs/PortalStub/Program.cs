@@ -77,7 +77,8 @@ api.MapGet("/ledger-entry/{uid}", (string uid) => IniOf(PathOf("ledger-entries",
 api.MapGet("/new-ledger-entries", (HttpRequest request, string? from, string? to) =>
     Page(request, Files(PathOf("ledger-entries"))
         .Where(file => InRange(File.GetLastWriteTime(file), from, to))
-        .OrderBy(Path.GetFileName, StringComparer.Ordinal)));
+        .OrderBy(Path.GetFileName, StringComparer.Ordinal)
+        .Select(File.ReadAllText)));
 api.MapPut("/ledger-entry/{uid}/binary-data", async (string uid, HttpRequest request) =>
 {
     if (!File.Exists(PathOf("ledger-entries", uid + ".ini")))
@@ -99,13 +100,13 @@ api.MapPost("/ledger-entries-binary-data", (Attachment attachment) =>
 
 api.MapGet("/documents", (HttpRequest request, string? uid, string? postingFrom, string? postingTo) =>
 {
-    var documents = Files(PathOf("documents")).OrderBy(Number);
+    var documents = Files(PathOf("documents")).OrderBy(Number).Select(File.ReadAllText);
     if (uid != null)
     {
-        return Ini(string.Concat(documents.Select(File.ReadAllText).Where(ini => Value(ini, "UID") == uid)));
+        return Ini(string.Concat(documents.Where(ini => Value(ini, "UID") == uid)));
     }
-    return Page(request, documents.Where(file =>
-        InRange(DateTime.Parse(Value(File.ReadAllText(file), "DATA_KSIEGOWANIA")!, CultureInfo.InvariantCulture), postingFrom, postingTo)));
+    return Page(request, documents.Where(ini =>
+        InRange(DateTime.Parse(Value(ini, "DATA_KSIEGOWANIA")!, CultureInfo.InvariantCulture), postingFrom, postingTo)));
 });
 api.MapPatch("/document/{id}", (string id, HttpRequest request) => MergeKnown(PathOf("documents", id + ".ini"), request));
 
@@ -148,7 +149,7 @@ api.MapPatch("/natural-person/{year}/social-insurance", async (string year, Http
     return Results.Ok();
 });
 
-api.MapGet("/ledger-accounts", (HttpRequest request) => Page(request, Files(Accounts(request)).OrderBy(Number)));
+api.MapGet("/ledger-accounts", (HttpRequest request) => Page(request, Files(Accounts(request)).OrderBy(Number).Select(File.ReadAllText)));
 api.MapPost("/ledger-accounts", async (HttpRequest request) =>
 {
     var body = await Text(request);
@@ -233,10 +234,10 @@ IResult Ini(string text) => Results.Text(text, "text/vnd.ini", utf8);
 IResult IniOf(string path) => File.Exists(path) ? Ini(File.ReadAllText(path)) : Results.NotFound();
 
 // Page N holds items (N-1)*size to N*size-1; past the last item the body is empty.
-IResult Page(HttpRequest request, IEnumerable<string> files)
+IResult Page(HttpRequest request, IEnumerable<string> texts)
 {
     int pageNo = int.Parse(request.Query["pageNo"]!), pageSize = int.Parse(request.Query["pageSize"]!);
-    return Ini(string.Concat(files.Skip((pageNo - 1) * pageSize).Take(pageSize).Select(File.ReadAllText)));
+    return Ini(string.Concat(texts.Skip((pageNo - 1) * pageSize).Take(pageSize)));
 }
 
 bool InRange(DateTime day, string? from, string? to) =>

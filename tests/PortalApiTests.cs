@@ -271,6 +271,9 @@ namespace WeldeRia.MK.Portal.Tests
             Assert.True(api.AddBackupArchive(WorkFile("kopia.bak", "kopia zapasowa"), "biuro@example.pl", "+48 600 100 200"));
             Assert.Equal("kopia zapasowa", Stored("backup-archives", "1.bin"));
             Assert.Equal("X-Contact-Email: biuro@example.pl\nX-Contact-Phone: +48 600 100 200\n", Stored("backup-archives", "1.txt"));
+            Assert.True(api.AddBackupArchive(WorkFile("kopia2.bak", "druga kopia"), null, ""));
+            Assert.Equal("druga kopia", Stored("backup-archives", "2.bin"));
+            Assert.Equal("", Stored("backup-archives", "2.txt"));
 
             var exception = Assert.Throws<Exception>(() => api.AddBackupArchive(WorkFile("pusta.bak", ""), null, null));
             Assert.Equal("Archiwum kopii zapasowej jest puste", exception.Message);

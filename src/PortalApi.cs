@@ -534,6 +534,7 @@ namespace WeldeRia.MK.Portal
 				{
 					if (response.StatusCode == HttpStatusCode.NotFound)
 					{
+						response.Close();
 						return CheckoutResult.NotFound;
 					}
 

@@ -8,7 +8,7 @@ namespace WeldeRia.MK.Portal.Model
     /// cannot.
     /// </summary>
     [DataContract]
-    [DebuggerDisplay("{uid} {fileName} {hash}")]
+    [DebuggerDisplay("{Uid} {FileName} {Hash}")]
     public class LedgerEntryBinaryData
     {
         [DataMember(Name = "uid")]

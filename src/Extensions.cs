@@ -110,9 +110,7 @@ namespace WeldeRia.MK.Portal
                         var match = Regex.Match(response.Headers["Location"] ?? "", "/api/b\\?h=(?<h>[a-z0-9]{64})");
                         if (match.Success)
                         {
-                            // Groups[1] is the named group h, because the pattern has no unnamed
-                            // groups. The result is the 64-character lowercase hex value.
-                            return match.Groups[1].Value;
+                            return match.Groups["h"].Value;
                         }
                     }
                     return responseString;

@@ -453,10 +453,7 @@ namespace WeldeRia.MK.Portal
 				return false;
 			}
 
-			// Groups[1] is the named group "id", because it is the only group. Format writes the
-			// Group through its ToString, which gives the captured digits.
-			var matchGroup = match.Groups[1];
-			return Patch(string.Format("document/{0}", matchGroup), content, "text/vnd.ini");
+			return Patch(string.Format("document/{0}", match.Groups["id"].Value), content, "text/vnd.ini");
 		}
 
 		public bool PatchCompanySetting(int year, string content)

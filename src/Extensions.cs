@@ -261,20 +261,19 @@ namespace WeldeRia.MK.Portal
                 }
                 // Members not present in the JSON stay null, because the serializer does not run
                 // constructors.
-                var response = results?.FirstOrDefault()?.ValidationErrors?.FirstOrDefault();
-                if (response == null)
+                var validationError = results?.FirstOrDefault()?.ValidationErrors?.FirstOrDefault();
+                if (validationError == null)
                 {
                     return;
                 }
 
-                var error = response.ErrorMessage;
                 // The portal error code loginFailed gets its own exception type so that callers
                 // can catch it separately.
-                if (error == "loginFailed")
+                if (validationError.ErrorMessage == "loginFailed")
                 {
                     throw new LoginFailedException();
                 }
-                throw new PortalException(response.ErrorMessage);
+                throw new PortalException(validationError.ErrorMessage);
             }
         }
 

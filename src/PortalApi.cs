@@ -357,12 +357,9 @@ namespace WeldeRia.MK.Portal
 
 		public string PostBinaryData(string fileName)
 		{
-			string binaryDataHash =
-				CreateRequest("b", "POST")
-					.WithContent("application/octet-stream", File.ReadAllBytes(fileName))
-					.GetResponseString();
-
-			return binaryDataHash;
+			return CreateRequest("b", "POST")
+				.WithContent("application/octet-stream", File.ReadAllBytes(fileName))
+				.GetResponseString();
 		}
 
 		/// <summary>
@@ -372,7 +369,7 @@ namespace WeldeRia.MK.Portal
 		public string GetLedgerAccounts(int year, string fileName)
 		{
 			int pageNo = 0;
-			string documents = "";
+			string ledgerAccounts = "";
 
 			while (true)
 			{
@@ -390,15 +387,15 @@ namespace WeldeRia.MK.Portal
 				{
 					break;
 				}
-				documents += page;
+				ledgerAccounts += page;
 			}
 
 			if (!string.IsNullOrEmpty(fileName))
 			{
-				File.WriteAllText(fileName, documents, Encoding.UTF8);
+				File.WriteAllText(fileName, ledgerAccounts, Encoding.UTF8);
 			}
 
-			return documents;
+			return ledgerAccounts;
 		}
 
 		public bool AddLedgerAccount(int year, string content)
